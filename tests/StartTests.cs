@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace ZendaZa.Tests
+{
+    /// <summary>
+    /// Starts the built ZendaZa.exe as the README does: under Mono, with Mono's registry in a scratch copy
+    /// of the keys in stubs/registry, and camera events on standard input. DISPLAY comes from xvfb-run.
+    /// </summary>
+    public class StartTests
+    {
+        const string Boost = "EvritraProcessManagement: control code 156";
+
+        static readonly string LogFile = Path.Combine(@"C:\ProgramData\Evritra\EvritraDispatcher\Logs", "ZendaZa.txt");
+
+        readonly string dir = Path.Combine(Path.GetTempPath(), "zendaza-" + Guid.NewGuid().ToString("N"));
+        readonly List<string> reported = new List<string>();
+
+        /// <summary>
+        /// Starts the program with the log flag and the camera events, waits for the boosts that the events
+        /// ask for and a while more to see nothing else come, then checks it and ends it.
+        /// </summary>
+        void Run(int logFlag, string cameraEvents, int boosts, Action<Process> check)
+        {
+            string registry = Path.Combine(dir, "registry");
+            string stubKeys = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry");
+            foreach (string file in Directory.GetFiles(stubKeys, "*", SearchOption.AllDirectories))
+            {
+                string copy = registry + file.Substring(stubKeys.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.WriteAllText(copy, File.ReadAllText(file).Replace(">1<", ">" + logFlag + "<"));
+            }
+
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZendaZa.exe") + "\"")
+            {
+                WorkingDirectory = dir,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            using (var process = Process.Start(info))
+            {
+                try
+                {
+                    process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (reported) reported.Add(e.Data); };
+                    process.BeginOutputReadLine();
+                    process.StandardInput.Write(cameraEvents);
+                    process.StandardInput.Close();
+                    for (int i = 0; i < 300 && Boosts() < boosts && !process.HasExited; i++)
+                        Thread.Sleep(100);
+                    Thread.Sleep(2000);
+                    check(process);
+                }
+                finally
+                {
+                    if (!process.HasExited)
+                        process.Kill();
+                    process.WaitForExit();
+                    Directory.Delete(dir, true);
+                }
+            }
+        }
+
+        int Boosts()
+        {
+            lock (reported) return reported.Count(line => line == Boost);
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(0)]
+        public void StartKeepsRunningAndLogsOnlyWhenTheFlagIsSet(int logFlag)
+        {
+            // The boost comes after InitLog, so the log is written by then if it ever is.
+            Run(logFlag, "1 Teams\n", 1, process =>
+            {
+                Assert.False(process.HasExited);
+                Assert.Equal(1, Boosts());
+                string log = Path.Combine(dir, LogFile);
+                Assert.Equal(logFlag != 0, File.Exists(log));
+                if (logFlag != 0)
+                    Assert.Equal("ZendaZa start...", File.ReadAllText(log).Trim());
+            });
+        }
+
+        [Fact]
+        public void CameraEventsSendTheBoostOnlyForArg1()
+        {
+            Run(1, "1 Teams\n0 Teams\n1 Zoom\n", 2, process =>
+            {
+                Assert.False(process.HasExited);
+                lock (reported) Assert.Equal(new[] { Boost, Boost }, reported);
+            });
+        }
+    }
+}
