@@ -1,8 +1,6 @@
 // Stand-in for the framework's System.ServiceProcess.ServiceController, compiled in its place where the
 // OS is not Windows: there are no Windows services here, and no EvritraProcessManagement service. It has
 // only the members that ZendaZa calls, and reports each control code on standard output.
-using System;
-
 namespace System.ServiceProcess
 {
     public class ServiceController

@@ -23,7 +23,7 @@ namespace ZendaZa.Tests
 
         /// <summary>
         /// Starts the program with the log flag and the camera events, waits for the boosts that the events
-        /// ask for and a while more to see nothing else come, then checks it and ends it.
+        /// ask for and a while more to see nothing else come, sees it still running, checks it and ends it.
         /// </summary>
         void Run(int logFlag, string cameraEvents, int boosts, Action<Process> check)
         {
@@ -33,6 +33,7 @@ namespace ZendaZa.Tests
             {
                 string copy = registry + file.Substring(stubKeys.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                // The shipped key holds Policy_DynamicPLxLog = 1; the copy holds logFlag.
                 File.WriteAllText(copy, File.ReadAllText(file).Replace(">1<", ">" + logFlag + "<"));
             }
 
@@ -55,6 +56,7 @@ namespace ZendaZa.Tests
                     for (int i = 0; i < 300 && Boosts() < boosts && !process.HasExited; i++)
                         Thread.Sleep(100);
                     Thread.Sleep(2000);
+                    Assert.False(process.HasExited);
                     check(process);
                 }
                 finally
@@ -80,7 +82,6 @@ namespace ZendaZa.Tests
             // The boost comes after InitLog, so the log is written by then if it ever is.
             Run(logFlag, "1 Teams\n", 1, process =>
             {
-                Assert.False(process.HasExited);
                 Assert.Equal(1, Boosts());
                 string log = Path.Combine(dir, LogFile);
                 Assert.Equal(logFlag != 0, File.Exists(log));
@@ -94,7 +95,6 @@ namespace ZendaZa.Tests
         {
             Run(1, "1 Teams\n0 Teams\n1 Zoom\n", 2, process =>
             {
-                Assert.False(process.HasExited);
                 lock (reported) Assert.Equal(new[] { Boost, Boost }, reported);
             });
         }
