@@ -25,7 +25,7 @@ namespace ZendaZa.Tests
         /// Starts the program with the log flag and the camera events, waits for the boosts that the events
         /// ask for and a while more to see nothing else come, sees it still running, checks it and ends it.
         /// </summary>
-        void Run(int logFlag, string cameraEvents, int boosts, Action<Process> check)
+        void Run(int logFlag, string cameraEvents, int boosts, Action check)
         {
             string registry = Path.Combine(dir, "registry");
             string stubKeys = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry");
@@ -57,7 +57,7 @@ namespace ZendaZa.Tests
                         Thread.Sleep(100);
                     Thread.Sleep(2000);
                     Assert.False(process.HasExited);
-                    check(process);
+                    check();
                 }
                 finally
                 {
@@ -80,7 +80,7 @@ namespace ZendaZa.Tests
         public void StartKeepsRunningAndLogsOnlyWhenTheFlagIsSet(int logFlag)
         {
             // The boost comes after InitLog, so the log is written by then if it ever is.
-            Run(logFlag, "1 Teams\n", 1, process =>
+            Run(logFlag, "1 Teams\n", 1, () =>
             {
                 Assert.Equal(1, Boosts());
                 string log = Path.Combine(dir, LogFile);
@@ -93,7 +93,7 @@ namespace ZendaZa.Tests
         [Fact]
         public void CameraEventsSendTheBoostOnlyForArg1()
         {
-            Run(1, "1 Teams\n0 Teams\n1 Zoom\n", 2, process =>
+            Run(1, "1 Teams\n0 Teams\n1 Zoom\n", 2, () =>
             {
                 lock (reported) Assert.Equal(new[] { Boost, Boost }, reported);
             });
