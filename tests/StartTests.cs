@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -22,10 +21,11 @@ namespace ZendaZa.Tests
         readonly List<string> reported = new List<string>();
 
         /// <summary>
-        /// Starts the program with the log flag and the camera events, waits for the boosts that the events
+        /// Starts the program with the log flag and the camera events, waits for the lines that the events
         /// ask for and a while more to see nothing else come, sees it still running, checks it and ends it.
+        /// Without the camera library it starts a copy of ZendaZa.exe with no libEvritraCamera.so beside it.
         /// </summary>
-        void Run(int logFlag, string cameraEvents, int boosts, Action check)
+        void Run(int logFlag, string cameraEvents, int lines, Action check, bool cameraLibrary = true)
         {
             string registry = Path.Combine(dir, "registry");
             string stubKeys = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry");
@@ -37,7 +37,12 @@ namespace ZendaZa.Tests
                 File.WriteAllText(copy, File.ReadAllText(file).Replace(">1<", ">" + logFlag + "<"));
             }
 
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZendaZa.exe") + "\"")
+            string built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZendaZa.exe");
+            string exe = cameraLibrary ? built : Path.Combine(dir, "ZendaZa.exe");
+            if (!cameraLibrary)
+                File.Copy(built, exe);
+
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\"")
             {
                 WorkingDirectory = dir,
                 UseShellExecute = false,
@@ -53,7 +58,7 @@ namespace ZendaZa.Tests
                     process.BeginOutputReadLine();
                     process.StandardInput.Write(cameraEvents);
                     process.StandardInput.Close();
-                    for (int i = 0; i < 300 && Boosts() < boosts && !process.HasExited; i++)
+                    for (int i = 0; i < 300 && Lines() < lines && !process.HasExited; i++)
                         Thread.Sleep(100);
                     Thread.Sleep(2000);
                     Assert.False(process.HasExited);
@@ -69,9 +74,9 @@ namespace ZendaZa.Tests
             }
         }
 
-        int Boosts()
+        int Lines()
         {
-            lock (reported) return reported.Count(line => line == Boost);
+            lock (reported) return reported.Count;
         }
 
         [Theory]
@@ -82,7 +87,7 @@ namespace ZendaZa.Tests
             // The boost comes after InitLog, so the log is written by then if it ever is.
             Run(logFlag, "1 Teams\n", 1, () =>
             {
-                Assert.Equal(1, Boosts());
+                lock (reported) Assert.Equal(new[] { Boost }, reported);
                 string log = Path.Combine(dir, LogFile);
                 Assert.Equal(logFlag != 0, File.Exists(log));
                 if (logFlag != 0)
@@ -97,6 +102,15 @@ namespace ZendaZa.Tests
             {
                 lock (reported) Assert.Equal(new[] { Boost, Boost }, reported);
             });
+        }
+
+        [Fact]
+        public void WithoutTheCameraLibraryStartKeepsRunningAndSendsRestore()
+        {
+            Run(1, "", 1, () =>
+            {
+                lock (reported) Assert.Equal(new[] { "EvritraProcessManagement: control code 144" }, reported);
+            }, false);
         }
     }
 }

@@ -63,8 +63,16 @@ namespace SmartThrottling
                 // Application.Run. The callback is registered before connecting.
                 Thread TCamera = new Thread((new ThreadStart(() =>
                 {
-                    RegisterCameraUsage(callback);
-                    ConnectCamera();
+                    // An exception on this thread never reaches the catch around Start.
+                    try
+                    {
+                        RegisterCameraUsage(callback);
+                        ConnectCamera();
+                    }
+                    catch (Exception e)
+                    {
+                        service.ExecuteCommand((int)CameraControl.OEM_RESTOREMODE);
+                    }
 
                 })));
                 TCamera.Start();
@@ -77,6 +85,7 @@ namespace SmartThrottling
             Application.Run(new Form1());
             // Runs only after the message loop ends.
             DisconnecteCamera();
+            GC.KeepAlive(callback);
         }
 
 
