@@ -74,6 +74,16 @@ namespace ZendaZa.Tests
         }
 
         [Fact]
+        public void LoadConfigCreatesAnAbsentPowerSettingAndLoadsTheRules()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(PowerSetting);
+            Rule("!Game.exe", 7);
+            REGConfig.REG_LoadConfig();
+            Assert.Equal(2, Attributes());
+            Assert.Equal(7UL, REGConfig.QueryTurbo("Game.exe"));
+        }
+
+        [Fact]
         public void PolicyRulesAnswerDcPLxElseAcPLxAndDropRulesWithoutPLx()
         {
             Rule("@Teams.exe", 0x321000);

@@ -78,14 +78,16 @@ namespace ZendaZa
         public static void REG_LoadConfig()
         {
             RegistryKey power;
+            RegistryKey hklm = null;
 
+            // Null when the key does not exist yet; SetValue below creates it.
             power = Registry.LocalMachine.OpenSubKey(reg_PowerSetting, true);
             try
             {
                 // This write comes first; if it fails, the catch returns before any rule is read.
                 Registry.SetValue(reg_PowerSetting_Full,  "Attributes", 2, RegistryValueKind.DWord);
 
-                RegistryKey hklm = Registry.LocalMachine.OpenSubKey(reg_Root, false);
+                hklm = Registry.LocalMachine.OpenSubKey(reg_Root, false);
 
                 // Only the first character picks the table: '@' policy, '!' turbo, '_' excluded. A
                 // name that repeats after upper-casing makes Add throw, and the catch stops
@@ -124,9 +126,11 @@ namespace ZendaZa
             }
             catch
             {
+                hklm?.Close();
+                power?.Close();
                 return;
             }
-            power.Close();
+            power?.Close();
         }
 
         /// <summary>
@@ -201,6 +205,7 @@ namespace ZendaZa
             {
                 
             }
+            power?.Close();
         }
         private static void UpdateEPP(ulong EPPUnion)
         {
@@ -216,6 +221,7 @@ namespace ZendaZa
             {
                 
             }
+            power?.Close();
         }
 
         /// <summary>
@@ -231,6 +237,7 @@ namespace ZendaZa
             {
                 ret = (int)APPValue;
             }
+            hklm.Close();
             return ret;
         }
     }
