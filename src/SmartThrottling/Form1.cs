@@ -294,11 +294,22 @@ namespace SmartThrottling
                                         
                                         if (System.IO.File.Exists(filePath))
                                         {
-                                            using (StreamWriter w = new StreamWriter(filePath, true))
+                                            // A log that cannot be written, held open or denied, is
+                                            // skipped, so the mode is still chosen below.
+                                            try
                                             {
-                                                string now = DateTime.Now.ToString("yyyy-MM-dd HH：mm：ss：ffff");
-                                                w.WriteLine(now + " " + foregroundProcess.ProcessName);
-                                                w.Close();
+                                                using (StreamWriter w = new StreamWriter(filePath, true))
+                                                {
+                                                    string now = DateTime.Now.ToString("yyyy-MM-dd HH：mm：ss：ffff");
+                                                    w.WriteLine(now + " " + foregroundProcess.ProcessName);
+                                                    w.Close();
+                                                }
+                                            }
+                                            catch (IOException e5)
+                                            {
+                                            }
+                                            catch (UnauthorizedAccessException e6)
+                                            {
                                             }
                                         }
                                         
