@@ -172,8 +172,7 @@ namespace SmartThrottling
             bool bret = false;
             try
             {
-                int processId = iProID;
-                string query = String.Format("SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {0}", processId);
+                string query = String.Format("SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {0}", iProID);
                 var search = new ManagementObjectSearcher("root\\CIMV2", query);
                 var results = search.Get().GetEnumerator();
                 // With no row, reading Current throws and the result is false.
@@ -182,7 +181,7 @@ namespace SmartThrottling
                 var parentId = (uint)queryObj["ParentProcessId"];
                 var parent = Process.GetProcessById((int)parentId);
 
-                string CurF = Process.GetProcessById((int)iProID).MainModule.FileName;
+                string CurF = Process.GetProcessById(iProID).MainModule.FileName;
                 string ParF = parent.MainModule.FileName;
 
                 int index = CurF.LastIndexOf(@"\");
@@ -314,9 +313,6 @@ namespace SmartThrottling
                                         }
                                         
 
-                                        StringBuilder ExeName = new StringBuilder(256);
-
-
                                         // HandleCount throws for an exited process; the
                                         // InvalidOperationException catch below handles it.
                                         if (foregroundProcess.HandleCount > 0 && foregroundProcess.ProcessName != "dwm"
@@ -372,7 +368,7 @@ namespace SmartThrottling
                                                 }
                                                 else
                                                 {
-                                                    Process LastProcess = Process.GetProcessById(lastActiveWindowPID);
+                                                    Process.GetProcessById(lastActiveWindowPID);
 
                                                     lastActiveWindowPID = (int)Currentpid;
                                                     lastProName = foregroundProcess.ProcessName;
