@@ -61,7 +61,7 @@ namespace SmartThrottling
             {
                 // Runs on its own thread so a slow or blocking ConnectCamera does not delay
                 // Application.Run. The callback is registered before connecting.
-                Thread TCamera = new Thread((new ThreadStart(() =>
+                Thread TCamera = new Thread(new ThreadStart(() =>
                 {
                     // An exception on this thread never reaches the catch around Start.
                     try
@@ -74,7 +74,7 @@ namespace SmartThrottling
                         service.ExecuteCommand((int)CameraControl.OEM_RESTOREMODE);
                     }
 
-                })));
+                }));
                 TCamera.Start();
 
             }
