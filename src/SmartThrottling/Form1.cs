@@ -82,7 +82,7 @@ namespace SmartThrottling
                              SERVICE_CONTROL_PAUSE  = 0x00000002,
                              SERVICE_CONTROL_CONTINUE = 0x00000003,
                              OEM_RESTOREMODE = 144,
-                             OEM_LOW_ERFORMANCEMODE = 145,
+                             OEM_LOW_PERFORMANCEMODE = 145,
                              OEM_MEDIUM_HYBIRDPERFORMANCEMODE= 146,
                              OEM_EXTRAME_PERFORMANCEMODE = 148,
                              OEM_Dynamic_PERFORMANCEMODE = 149};
@@ -339,7 +339,7 @@ namespace SmartThrottling
                                                     else if (GlobalVariable.CurrentState != GlobalVariable.StateMachine.Edge)
                                                     {
                                                         GlobalVariable.CurrentState = GlobalVariable.StateMachine.Edge;
-                                                        service.ExecuteCommand((int)ServiceControl.OEM_LOW_ERFORMANCEMODE);
+                                                        service.ExecuteCommand((int)ServiceControl.OEM_LOW_PERFORMANCEMODE);
                                                     }
 
                                                 }
