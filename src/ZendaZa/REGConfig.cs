@@ -36,12 +36,12 @@ namespace ZendaZa
         /// Field layout: bits 0-3 AC affinity, 4-7 DC affinity, 8-11 AC EcoQoS, 12-15 DC EcoQoS,
         /// 16-19 AC PLx, 20-23 DC PLx. Higher bits reach no field.
         /// </summary>
-        static byte AC_AFFINITY_Mark = 0x0F;
-        static byte DC_AFFINITY_Mark = 0xF0;
-        static uint AC_ECOQOS_Mark = 0xF00;
-        static uint DC_ECOQOS_Mark = 0xF000;
-        static ulong AC_PLx_Mark = 0xF0000;
-        static ulong DC_PLx_Mark = 0xF00000;
+        static byte AC_AFFINITY_Mask = 0x0F;
+        static byte DC_AFFINITY_Mask = 0xF0;
+        static uint AC_ECOQOS_Mask = 0xF00;
+        static uint DC_ECOQOS_Mask = 0xF000;
+        static ulong AC_PLx_Mask = 0xF0000;
+        static ulong DC_PLx_Mask = 0xF00000;
 
         static String reg_Root = @"SYSTEM\CurrentControlSet\Services\EvritraProcessManagement\Performance";
         static String reg_Policy = @"SYSTEM\CurrentControlSet\Services\EvritraProcessManagement\PowerSlider";
@@ -60,12 +60,12 @@ namespace ZendaZa
             SELNOTRA_Policy retSELNOTRA = new SELNOTRA_Policy();
             try
             {
-                retSELNOTRA.AC_AFFINITY = (byte)(_value & AC_AFFINITY_Mark);
-                retSELNOTRA.DC_AFFINITY = (byte)((_value & DC_AFFINITY_Mark) >> 4);
-                retSELNOTRA.AC_ECOQOS = (byte)((_value & AC_ECOQOS_Mark) >> 8);
-                retSELNOTRA.DC_ECOQOS = (byte)((_value & DC_ECOQOS_Mark) >> 12);
-                retSELNOTRA.AC_PLX = (byte)((_value & AC_PLx_Mark) >> 16);
-                retSELNOTRA.DC_PLX = (byte)((_value & DC_PLx_Mark) >> 20);
+                retSELNOTRA.AC_AFFINITY = (byte)(_value & AC_AFFINITY_Mask);
+                retSELNOTRA.DC_AFFINITY = (byte)((_value & DC_AFFINITY_Mask) >> 4);
+                retSELNOTRA.AC_ECOQOS = (byte)((_value & AC_ECOQOS_Mask) >> 8);
+                retSELNOTRA.DC_ECOQOS = (byte)((_value & DC_ECOQOS_Mask) >> 12);
+                retSELNOTRA.AC_PLX = (byte)((_value & AC_PLx_Mask) >> 16);
+                retSELNOTRA.DC_PLX = (byte)((_value & DC_PLx_Mask) >> 20);
                 retSELNOTRA.toDWORD = _value;
             }
             catch
